@@ -3,9 +3,6 @@ using System.Net.Sockets;
 using System.Runtime.Remoting;
 using System.Security.Cryptography;
 
-using Roon.Core;
-using Roon.RAAT;
-using Roon.StackM;
 
 
 namespace Eldelin {

@@ -16,7 +16,6 @@ using Eldelin.Client;
 using Eldelin.JSONExtensions;
 
 using Base;
-using Base.Audio;
 using Client.Core;
 
 namespace Eldelin {
@@ -265,7 +264,7 @@ namespace Eldelin {
                 try
                 {
                     _server = new RnetJsonServer();
-                    _server.Start();
+                    _server.Start(port);
                     _server.HandleRequest += OnRequest;
 
                     // we successfully bound a port, we are done

@@ -207,7 +207,7 @@ namespace Eldelin
                 try
                 {
                     _server = new RnetJsonServer();
-                    _server.Start();
+                    _server.Start(port);
                     _server.HandleRequest += OnRequest;
                     break;
                 }

@@ -2,7 +2,6 @@ using System;
 using RoonGoer;
 using Foundation;
 using AppKit;
-using CoreGraphics;
 
 namespace RoonGoer
 {
