@@ -209,11 +209,15 @@ namespace Eldelin.Tests
         }
 
         /// <summary>
-        /// The body of the request's final reply.
+        /// The body of the request's final reply; other replies are passed over.
         /// </summary>
         public JToken Request(object request)
         {
-            var id = Send(request);
+            return Reply(Send(request));
+        }
+
+        public JToken Reply(int id)
+        {
             JObject r;
             while ((int)(r = Read())["request_id"] != id || !(bool)r["final"]) { }
             return r["body"];
