@@ -7,6 +7,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 
 using Newtonsoft.Json.Linq;
@@ -126,6 +127,8 @@ namespace Eldelin.Tests
                 try { p.Kill(); } catch (Exception) { }
             foreach (var dir in _copies)
                 Kill(dir);
+            foreach (var dir in _copies.Concat(new[] { Data, Server }).Where(Directory.Exists))
+                Directory.Delete(dir, true);
         }
     }
 
@@ -152,9 +155,14 @@ namespace Eldelin.Tests
                 _lines.Clear();
         }
 
-        public void WaitFor(string text, int seconds = 30)
+        public int Count(string text)
         {
-            Parts.Until(() => Output.Contains(text), "\"" + text + "\" in:\n" + Output, seconds);
+            return Regex.Matches(Output, Regex.Escape(text)).Count;
+        }
+
+        public void WaitFor(string text, int times = 1)
+        {
+            Parts.Until(() => Count(text) >= times, "\"" + text + "\" in:\n" + Output);
         }
 
         public void Type(string line)
