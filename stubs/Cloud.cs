@@ -1,9 +1,9 @@
+// Stand-ins for the maker's cloud services, which can't be had here: each keeps and logs what it
+// is given, and sends nothing.
 using System.Collections.Generic;
 
 using Eldelin.JSONExtensions;
 
-// Stand-ins for the maker's cloud services, which can't be had here: each keeps and logs what it
-// is given, and sends nothing.
 namespace Eldelin.Client
 {
     public static class InternetDiscovery

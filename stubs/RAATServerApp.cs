@@ -1,3 +1,6 @@
+// Stand-in for the RAAT audio endpoint (a renderer and a device), which can't be had here: it
+// listens on the loopback port that RAATServer.ConnectOrStartAndWaitForExit tries and holds every
+// connection open until it is killed. It plays nothing.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -5,11 +8,6 @@ using System.Net.Sockets;
 
 namespace Eldelin
 {
-    /// <summary>
-    /// Stand-in for the RAAT audio endpoint (a renderer and a device), which can't be had here:
-    /// it listens on the loopback port that RAATServer.ConnectOrStartAndWaitForExit tries and
-    /// holds every connection open until it is killed. It plays nothing.
-    /// </summary>
     public static class RAATServerApp
     {
         public static void Go(string[] args)
