@@ -71,11 +71,10 @@ namespace Eldelin
         {
             _timer = new Timer(_ => _worker.Post(() =>
             {
-                if (Mode == UpdateMode.Off)
-                    return;
-                Check();
-                if (Mode == UpdateMode.AutoCompatible && AvailableVersion != null)
-                    Install();
+                if (Mode == UpdateMode.AutoCompatible)
+                    CheckAndInstall();
+                else if (Mode == UpdateMode.Manual)
+                    Check();
             }), null, FIRST_CHECK_MS, CHECK_PERIOD_MS);
         }
 
