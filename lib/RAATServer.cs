@@ -27,20 +27,17 @@ namespace Eldelin
         public static void ConnectOrStartAndWaitForExit(string path, string args, Action<RAATStartStatus> cb_status, out ChildProcess process)
         {
             process = null;
-            TcpClient client = null;
-            try
+            using (var client = new TcpClient())
             {
-                client = new TcpClient();
-                client.Connect(IPAddress.Loopback, Port);
-            }
-            catch (SocketException)
-            {
-                client.Dispose();
-                client = null;
-            }
-            if (client != null)
-            {
-                using (client)
+                try
+                {
+                    client.Connect(IPAddress.Loopback, Port);
+                }
+                catch (SocketException)
+                {
+                    // none is running
+                }
+                if (client.Connected)
                 {
                     cb_status(RAATStartStatus.ConnectedToExisting);
                     var buffer = new byte[256];
@@ -49,8 +46,8 @@ namespace Eldelin
                         while (client.GetStream().Read(buffer, 0, buffer.Length) > 0) { }
                     }
                     catch (IOException) { }
+                    return;
                 }
-                return;
             }
             process = new ChildProcess();
             process.StartInfo.FileName = path;
