@@ -57,13 +57,20 @@ namespace Eldelin.Tests
         }
 
         /// <summary>
+        /// The folder of a part's build.
+        /// </summary>
+        public static string Build(string part)
+        {
+            return Path.Combine(Root, part, "bin", "Debug", "net48");
+        }
+
+        /// <summary>
         /// A copy of a part's build, for a test to change and to start.
         /// </summary>
         public string Copy(string part)
         {
-            var from = Path.Combine(Root, part, "bin", "Debug", "net48");
             var to = Temp();
-            foreach (var f in Directory.GetFiles(from))
+            foreach (var f in Directory.GetFiles(Build(part)))
                 File.Copy(f, Path.Combine(to, Path.GetFileName(f)));
             _copies.Add(to);
             return to;

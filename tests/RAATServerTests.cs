@@ -8,7 +8,7 @@ namespace Eldelin.Tests
 {
     public class RAATServerTests
     {
-        private static readonly string RAATServerBuild = Path.Combine(Parts.Root, "001_Eldelin", "bin", "Debug", "net48");
+        private static readonly string RAATServerBuild = Parts.Build("001_Eldelin");
 
         [Fact]
         public void ConnectsToTheRunningServerAndReturnsWhenItIsKilled()
@@ -45,7 +45,7 @@ namespace Eldelin.Tests
         {
             using (var parts = new Parts())
             {
-                var p = parts.Start(Path.Combine(Parts.Root, "003_Eldelin", "bin", "Debug", "net48", "winversion.exe"), "");
+                var p = parts.Start(Path.Combine(Parts.Build("003_Eldelin"), "winversion.exe"), "");
                 Assert.Equal(0, p.Exit());
                 Assert.Matches("^Windows .+$", p.Output);
             }
