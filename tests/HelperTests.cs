@@ -99,12 +99,21 @@ namespace Eldelin.Tests
             }
             first.Process.Kill();
             first.Exit();
-            Start(part, exe);
+            var second = Start(part, exe);
             using (var c = Connect())
             {
                 Assert.Equal("Manual", (string)c.Request(new { request = "updates_get" })["updates"]["update_mode"]);
                 Assert.Equal(id, Client.Discover(ServiceId)["unique_id"]);
             }
+            // an id that can't be read is replaced, and the new one is kept
+            second.Process.Kill();
+            second.Exit();
+            var setting = Path.Combine(_parts.Data, Path.GetFileNameWithoutExtension(exe), "unique_id");
+            File.WriteAllText(setting, "not an id");
+            Start(part, exe);
+            using (var c = Connect())
+                c.Request(new { request = "updates_get" });
+            Assert.Equal(Client.Discover(ServiceId)["unique_id"], File.ReadAllText(setting));
         }
 
         [Theory, MemberData(nameof(Helpers))]

@@ -119,11 +119,13 @@ namespace Eldelin {
                 if (_unique_id == Guid.Empty)
                 {
                     var reg = new EldelinSettings("unique_id");
+                    var stored = false;
                     if (reg.Exists)
                     {
                         try
                         {
                             _unique_id = Guid.Parse(reg.String);
+                            stored = true;
                         }
                         catch
                         {
@@ -134,7 +136,7 @@ namespace Eldelin {
                     {
                         _unique_id = Guid.NewGuid();
                     }
-                    if (!reg.Exists)
+                    if (!stored)
                     {
                         try
                         {

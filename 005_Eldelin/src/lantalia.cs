@@ -60,7 +60,6 @@ namespace Eldelin
                 s_event.Dispose();
                 Thread.Sleep(100);
             }
-            Utils.Exit(10);
             Log.WriteError("Failed to acquire exclusive lock");
             Utils.Exit(10);
         }
@@ -174,11 +173,13 @@ namespace Eldelin
                 if (_unique_id == Guid.Empty)
                 {
                     var prop_id = new EldelinSettings("unique_id");
+                    var stored = false;
                     if (prop_id.Exists)
                     {
                         try
                         {
                             _unique_id = Guid.Parse(prop_id.String);
+                            stored = true;
                         }
                         catch
                         {
@@ -189,7 +190,7 @@ namespace Eldelin
                     {
                         _unique_id = Guid.NewGuid();
                     }
-                    if (!prop_id.Exists)
+                    if (!stored)
                     {
                         try { prop_id.String = _unique_id.ToString(); }
                         catch { }

@@ -418,6 +418,9 @@ namespace Eldelin
 								if (ApplicationServices.LSSharedFileListItemResolve (obj, 3u, ref url, IntPtr.Zero) == ApplicationServices.noErr && OSXUtils.CoreFoundation.CFEqual (bundleUrl, url)) {
 									ApplicationServices.LSSharedFileListItemRemove (loginItems, obj);
 								}
+								if (url != IntPtr.Zero) {
+									OSXUtils.CoreFoundation.CFRelease (url);
+								}
 							}
 						}
 					}
@@ -441,6 +444,10 @@ namespace Eldelin
 							if (ApplicationServices.LSSharedFileListItemResolve (obj, 3u, ref url, IntPtr.Zero) == ApplicationServices.noErr && OSXUtils.CoreFoundation.CFEqual (bundleUrl, url)) {
 								return true;
 							}
+							if (url != IntPtr.Zero) {
+								OSXUtils.CoreFoundation.CFRelease (url);
+								url = IntPtr.Zero;
+							}
 						}
 					}
 				}
@@ -449,6 +456,9 @@ namespace Eldelin
 					OSXUtils.CoreFoundation.CFRelease (loginItems);
 					if (newItem != IntPtr.Zero) {
 						OSXUtils.CoreFoundation.CFRelease (newItem);
+					}
+					if (url != IntPtr.Zero) {
+						OSXUtils.CoreFoundation.CFRelease (url);
 					}
 				}
 				return false;
