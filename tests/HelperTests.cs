@@ -16,7 +16,7 @@ namespace Eldelin.Tests
     /// </summary>
     public class HelperTests : IDisposable
     {
-        public static readonly object[][] Helpers = { new object[] { "004_Eldelin", "LantaLia.exe" }, new object[] { "005_Eldelin", "LantaLiaWin.exe" } };
+        public static readonly object[][] Helpers = { new object[] { "LantaLia", "LantaLia.exe" }, new object[] { "LantaLiaWin", "LantaLiaWin.exe" } };
         private const string ServiceId = "5a955bb8-9673-4f8d-9437-4c6b7b18fba8";
 
         private readonly Parts _parts = new Parts();
@@ -203,17 +203,17 @@ namespace Eldelin.Tests
         [Fact]
         public void ASecondMacHelperWaitsForTheLockAndExits10()
         {
-            var first = Start("004_Eldelin", "LantaLia.exe");
+            var first = Start("LantaLia", "LantaLia.exe");
             using (var c = Connect())
                 c.Request(new { request = "updates_get" });
             var watch = Stopwatch.StartNew();
-            var second = Start("004_Eldelin", "LantaLia.exe");
+            var second = Start("LantaLia", "LantaLia.exe");
             Assert.Equal(10, second.Exit());
             Assert.InRange(watch.Elapsed.TotalSeconds, 4, 15);
             Assert.Contains("Failed to acquire exclusive lock", second.Output);
             first.Process.Kill();
             first.Exit();
-            Start("004_Eldelin", "LantaLia.exe");
+            Start("LantaLia", "LantaLia.exe");
             using (var c = Connect())
                 Assert.Equal("Success", Status(c.Request(new { request = "updates_get" })));
         }

@@ -17,7 +17,7 @@ namespace Eldelin.Tests
 
         public LauncherTests()
         {
-            _dir = _parts.Copy("002_RoonGoer");
+            _dir = _parts.Copy("RoonGoer");
         }
 
         public void Dispose()

@@ -8,7 +8,7 @@ namespace Eldelin.Tests
 {
     public class RAATServerTests
     {
-        private static readonly string RAATServerBuild = Parts.Build("001_Eldelin");
+        private static readonly string RAATServerBuild = Parts.Build("RAATServer");
 
         [Fact]
         public void ConnectsToTheRunningServerAndReturnsWhenItIsKilled()
@@ -45,7 +45,7 @@ namespace Eldelin.Tests
         {
             using (var parts = new Parts())
             {
-                var p = parts.Start(Path.Combine(Parts.Build("003_Eldelin"), "winversion.exe"), "");
+                var p = parts.Start(Path.Combine(Parts.Build("winversion"), "winversion.exe"), "");
                 Assert.Equal(0, p.Exit());
                 Assert.Matches("^Windows .+$", p.Output);
             }
