@@ -36,10 +36,9 @@ namespace Eldelin {
 
             Debug.Product = "ZalsabexBridge";
 
-            System.Net.ServicePointManager.SecurityProtocol = ((System.Net.SecurityProtocolType) (3072));
+            System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls12;
             Updates.Instance.IsSupported = true;
-            var relaunch = (Action) (() => { Utils.Exit(0); });
-            Updates.Instance.SetRelaunch(relaunch);
+            Updates.Instance.SetRelaunch(() => { Utils.Exit(0); });
 
             NSApplication.Init();
 
@@ -380,8 +379,8 @@ namespace Eldelin {
                             break;
                         }
 
-                        var x = _updates_subs.RemoveAll(t => t.Item1 == sub_id && t.Item2.ClientId == cx.ClientId);
-                        if (x == 0)
+                        var removed = _updates_subs.RemoveAll(t => t.Item1 == sub_id && t.Item2.ClientId == cx.ClientId);
+                        if (removed == 0)
                         {
                             reply["status"] = "NotFound";
                             cx.Respond(reply);

@@ -28,16 +28,15 @@ namespace Eldelin
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
 
             Updates.Instance.IsSupported = true;
-            Action r = () => Utils.Exit(0);
-            Updates.Instance.SetRelaunch(r);
+            Updates.Instance.SetRelaunch(() => Utils.Exit(0));
 
             var rbserver = new LantaLiaServer();
             rbserver.Start();
 
-            var t = "roonbridge";
-            var i = rbserver.UniqueId.ToString();
-            var m = new JDictionary() {{"type", Utils.AppName}};
-            DeviceMap.InitInstance(t, i, m);
+            var appname = "roonbridge";
+            var apphostid = rbserver.UniqueId.ToString();
+            var appinstanceid = new JDictionary() {{"type", Utils.AppName}};
+            DeviceMap.InitInstance(appname, apphostid, appinstanceid);
 
             ZalsabexPushCommonHelpers.InitInstance(ZalsabexPush.Instance);
             ClientSupport.Init(true);
@@ -129,9 +128,9 @@ namespace Eldelin
                 if (!data.TryGetValue("service_id", out id_str)) return;
                 Guid id;
                 if (!Guid.TryParse(id_str, out id)) return;
-                var d = _discoverydata;
-                if (id == ZalsabexBridgeServiceId && d != null)
-                    cb_respond(new Dictionary<string, string>(d));
+                var discoverydata = _discoverydata;
+                if (id == ZalsabexBridgeServiceId && discoverydata != null)
+                    cb_respond(new Dictionary<string, string>(discoverydata));
             }
             catch (Exception ex)
             {
@@ -142,9 +141,9 @@ namespace Eldelin
         private void Announce()
         {
             Log.WriteTrace("[lantaliaserver] SOOD announce");
-            var x = _discoverydata;
-            if (x != null)
-                Eldelin.SOOD.Connection.Instance.SendMessage(x, null, null);
+            var discoverydata = _discoverydata;
+            if (discoverydata != null)
+                Eldelin.SOOD.Connection.Instance.SendMessage(discoverydata, null, null);
 
             InternetDiscovery.Registration.AddOrUpdateDevice(string.Format("roonbridge/{0}",UniqueId), new string[] { "addr:__ADDR__" },
                 new JDictionary
@@ -223,17 +222,17 @@ namespace Eldelin
             var machinename = Utils.MachineName + Utils.AppNameModifier;
             var osversion = Utils.OSVersion;
 
-            var d = new Dictionary<string, string>();
-            d["service_id"] = ZalsabexBridgeServiceId.ToString();
-            d["unique_id"] = UniqueId.ToString();
-            d["machine_id"] = machineid.ToString();
-            d["machine_name"] = machinename;
-            d["tcp_port"] = _server.BoundPort.ToString();
-            d["os_version"] = osversion;
-            d["display_version"] = Debug.Version.DisplayValue;
-            d["protocol_version"] = "1";
-            d["is_dev"] = Utils.IsDevEnvironment ? "1" : "0";
-            _discoverydata = d;
+            var data = new Dictionary<string, string>();
+            data["service_id"] = ZalsabexBridgeServiceId.ToString();
+            data["unique_id"] = UniqueId.ToString();
+            data["machine_id"] = machineid.ToString();
+            data["machine_name"] = machinename;
+            data["tcp_port"] = _server.BoundPort.ToString();
+            data["os_version"] = osversion;
+            data["display_version"] = Debug.Version.DisplayValue;
+            data["protocol_version"] = "1";
+            data["is_dev"] = Utils.IsDevEnvironment ? "1" : "0";
+            _discoverydata = data;
             Eldelin.SOOD.Connection.Instance.MessageReceived += ev_sood_message;
 
             _netreachability = NetworkReachability.Instance;
@@ -327,10 +326,10 @@ namespace Eldelin
 
                 case "set_update_mode":
                 {
-                    var v = request.GetOptString("mode");
+                    var set_mode = request.GetOptString("mode");
                     try
                     {
-                        _updates.Mode = v.Parse<Updates.UpdateMode>();
+                        _updates.Mode = set_mode.Parse<Updates.UpdateMode>();
                         _prop_update_mode.String = _updates.Mode.ToString();
                         response["status"] = "Success";
                         ev_changed();
